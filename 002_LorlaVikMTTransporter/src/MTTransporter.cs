@@ -39,10 +39,10 @@ namespace LorlaVik.MTTransporter
         public static string GetApplicationPath()
         {
             log.Debug("GetApplicationPath()");
-            // CodeBase is a file URI, so the directory part still carries the "file:" scheme; the
-            // Uri conversion below turns it into a local path such as C:\Program Files\App.
-            string strPath = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase);
-            string sPath = new Uri(strPath).LocalPath;
+            // CodeBase is a file URI; it becomes a local path such as C:\Program Files\App\x.exe
+            // before the directory is taken, so no "file:" scheme is left in the result.
+            string strPath = new Uri(Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath;
+            string sPath = System.IO.Path.GetDirectoryName(strPath);
             return sPath;
         }
         public static void StartListen(string inID, string inWelcomeBanner, string inInterface, int inPort, string inHostPrivateKey, string inHostPrivateKeyPassphrase)
@@ -254,13 +254,12 @@ namespace LorlaVik.MTTransporter
             {
                 // SOAPBindingAddress and SOAPBindingPort come from the settings loaded just above,
                 // so LoadSettings must run before this line.
-                Uri baseAddress = new Uri("http://" + Globals.Settings.SOAPBindingAddress.ToString() + ":" + Globals.Settings.SOAPBindingPort.ToString() + "/LorlaVik/MTTransporterSvc");
+                Uri baseAddress = new Uri("net.tcp://" + Globals.Settings.SOAPBindingAddress.ToString() + ":" + Globals.Settings.SOAPBindingPort.ToString() + "/LorlaVik/MTTransporterSvc");
                 this.selfHost = new ServiceHost(typeof(MTTransporterSvc), new Uri[] { baseAddress });
-                WSDualHttpBinding binding = new WSDualHttpBinding();
-                // Both timeouts are set to the maximum so an idle duplex client, which is waiting
-                // for callbacks, is not dropped by WCF's default inactivity limits.
+                NetTcpBinding binding = new NetTcpBinding();
+                // The timeout is set to the maximum so an idle duplex client, which is waiting
+                // for callbacks, is not dropped by WCF's default inactivity limit.
                 binding.ReceiveTimeout = TimeSpan.MaxValue;
-                binding.ReliableSession.InactivityTimeout = TimeSpan.MaxValue;
                 this.selfHost.AddServiceEndpoint(typeof(IMTTransporter), binding, "MTTransporterService");
                 System.ServiceModel.Description.ServiceMetadataBehavior smb = new System.ServiceModel.Description.ServiceMetadataBehavior();
                 // Publishes metadata over HTTP GET so the management client can fetch the WSDL

@@ -4,10 +4,6 @@ using System.ServiceModel;
 
 using LorlaVik.MTTransporter;
 using System.IO;
-using SecureBlackbox.Base;
-using SecureBlackbox.SFTPServer;
-using SecureBlackbox.SSHCommon;
-using SecureBlackbox.SSHServer;
 
 using log4net;
 

@@ -445,15 +445,15 @@ namespace LorlaVik.MTTransporter
                     for (int i = 0; i < directories.Length; i++)
                     {
                         // At the root with mapping on, only folders that match a mapping and are
-                        // not marked Hide are listed. The match requires a backslash before the
-                        // DiskName.
+                        // not marked Hide are listed. The match requires a directory separator
+                        // before the DiskName.
                         if (m_MapMailboxes && m_dirListIsRootLevel)
                         {
                             bool flag = false;
                             bool flag2 = false;
                             foreach (MailboxMapping item2 in m_MailboxMap)
                             {
-                                if (directories[i].EndsWith("\\" + item2.DiskName))
+                                if (directories[i].EndsWith(System.IO.Path.DirectorySeparatorChar + item2.DiskName))
                                 {
                                     flag2 = true;
                                     flag = item2.Hide;

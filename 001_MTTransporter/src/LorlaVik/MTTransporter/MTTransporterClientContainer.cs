@@ -9,10 +9,28 @@ namespace LorlaVik.MTTransporter
         private static MTTransporterClient m_Client;
         private static MTTransporterCallback m_Callback;
         private static InstanceContext m_InstanceContext;
-        private static WSDualHttpBinding m_Binding;
+        private static NetTcpBinding m_Binding;
         private static EndpointAddress m_Address;
         private static NetworkCredential m_Credential;
         private static bool m_Initialized = false;
+
+        /// <summary>
+        /// Sets the service address (for example net.tcp://127.0.0.1:8002/LorlaVik/MTTransporterSvc/MTTransporterService),
+        /// the Windows credential and the engine's callback, then connects through Reconnect.
+        /// </summary>
+        [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
+        public static bool Initialize(string inAddress, NetworkCredential inCredential, MTTransporterCallback inCallback)
+        {
+            m_Callback = inCallback;
+            m_InstanceContext = new InstanceContext(m_Callback);
+            m_Binding = new NetTcpBinding();
+            // The link idles while the engine waits for notifications.
+            m_Binding.ReceiveTimeout = TimeSpan.MaxValue;
+            m_Address = new EndpointAddress(inAddress);
+            m_Credential = inCredential;
+            m_Initialized = true;
+            return Reconnect();
+        }
 
         [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
         public static bool Reconnect()
@@ -40,9 +58,24 @@ namespace LorlaVik.MTTransporter
 
         }
 
+        /// <summary>
+        /// A faulted channel cannot be used again: the client is aborted and dropped, so
+        /// GetClientInstance returns null until the engine calls Reconnect.
+        /// </summary>
+        private static void OnFaulted(object sender, EventArgs e)
+        {
+            MTTransporterClient client = m_Client;
+            if (client != null && client.InnerChannel == sender)
+            {
+                client.Abort();
+                m_Client = null;
+            }
+        }
+
         public static MTTransporterClient GetClientInstance()
         {
-            // Null until Reconnect first runs. Each later Reconnect replaces it.
+            // Null until Reconnect first runs, and again after the channel faults. Each later
+            // Reconnect replaces it.
             return m_Client;
         }
     }
