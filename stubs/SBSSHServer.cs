@@ -142,7 +142,7 @@ namespace SBSSHServer
             if (m_Session == null)
                 Closed();
             else
-                m_Session.CloseAsync(SshDisconnectReason.ByApplication, "Disconnected by server");
+                m_Session.CloseAsync(SshDisconnectReason.ByApplication, "Disconnected by server").ContinueWith(close => Closed());
         }
 
         private void Closed()

@@ -94,6 +94,7 @@ namespace SBSftpHandler
         internal void Serve(Stream stream)
         {
             m_Stream = stream;
+            int failure = StatusConnectionLost;
             try
             {
                 byte[] length;
@@ -102,12 +103,14 @@ namespace SBSftpHandler
                     byte[] packet = ReadExactly((length[0] << 24) | (length[1] << 16) | (length[2] << 8) | length[3]);
                     if (packet == null)
                         break;
+                    failure = StatusBadMessage;
                     Dispatch(new SshDataReader(SshBuffer.From(packet)));
+                    failure = StatusConnectionLost;
                 }
             }
             catch (Exception e)
             {
-                OnError?.Invoke(this, e is IOException || e is ObjectDisposedException ? StatusConnectionLost : StatusBadMessage, e.Message);
+                OnError?.Invoke(this, failure, e.Message);
             }
             OnClose?.Invoke(this);
         }

@@ -64,8 +64,9 @@ namespace LorlaVik.MTTransporter
         /// </summary>
         private static void OnFaulted(object sender, EventArgs e)
         {
+            // Only the current client is dropped; a replaced one that faults later is left alone.
             MTTransporterClient client = m_Client;
-            if (client != null && client.InnerChannel == sender)
+            if (client != null && client.State == CommunicationState.Faulted)
             {
                 client.Abort();
                 m_Client = null;
