@@ -267,6 +267,16 @@ namespace LorlaVik.MTTransporter.Tests
             return client;
         }
 
+        /// <summary>
+        /// A bandwidth-limited upload of big.bin, which keeps its session busy for seconds.
+        /// </summary>
+        public static Client SlowUpload(int port)
+        {
+            string local = NewRoot() + "big.bin";
+            File.WriteAllBytes(local, new byte[400000]);
+            return Start(port, "put " + local + " big.bin", limit: "-l 400");
+        }
+
         public class Client
         {
             public readonly Process Process;

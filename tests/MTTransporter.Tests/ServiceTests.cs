@@ -159,11 +159,8 @@ namespace LorlaVik.MTTransporter.Tests
         [Fact]
         public void OnStopClosesTheHostListenersSessionsAndCallbackThread()
         {
-            TestUser user = new TestUser();
-            string local = Sftp.NewRoot() + "big.bin";
-            File.WriteAllBytes(local, new byte[400000]);
-            int port = Sftp.Listen(user);
-            Sftp.Client client = Sftp.Start(port, "put " + local + " big.bin", limit: "-l 400");
+            int port = Sftp.Listen(new TestUser());
+            Sftp.Client client = Sftp.SlowUpload(port);
             Engine.WaitFor<NotifyLoginUser>(MessageCode.LoginUser);
 
             TransporterService service = new TransporterService();

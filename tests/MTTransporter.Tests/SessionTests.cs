@@ -239,10 +239,8 @@ namespace LorlaVik.MTTransporter.Tests
         public void RetrieveProgressAndDisconnectSessionWorkOnALiveTransfer()
         {
             TestUser user = new TestUser();
-            string local = Sftp.NewRoot() + "big.bin";
-            File.WriteAllBytes(local, new byte[400000]);
             int port = Sftp.Listen(user);
-            Sftp.Client client = Sftp.Start(port, "put " + local + " big.bin", limit: "-l 400");
+            Sftp.Client client = Sftp.SlowUpload(port);
             string sessionId = Engine.WaitFor<NotifyIncomingCall>(MessageCode.IncomingCall).session_id;
             SessionProgress progress = null;
             for (int i = 0; i < 100 && progress == null; i++, Thread.Sleep(200))
