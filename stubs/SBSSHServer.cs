@@ -10,6 +10,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.DevTunnels.Ssh;
+using Microsoft.DevTunnels.Ssh.Algorithms;
 using Microsoft.DevTunnels.Ssh.Events;
 using Microsoft.DevTunnels.Ssh.IO;
 using Microsoft.DevTunnels.Ssh.Messages;
@@ -55,6 +56,8 @@ namespace SBSSHServer
             m_Config.PublicKeyAlgorithms.Clear();
             m_Config.PublicKeyAlgorithms.Add(SshAlgorithms.PublicKey.RsaWithSha512);
             m_Config.PublicKeyAlgorithms.Add(SshAlgorithms.PublicKey.RsaWithSha256);
+            foreach (string name in new[] { "ssh-ed25519", "ecdsa-sha2-nistp256", "ecdsa-sha2-nistp384", "ecdsa-sha2-nistp521" })
+                m_Config.PublicKeyAlgorithms.Add(new UncheckedKeyAlgorithm(name));
             m_Config.EncryptionAlgorithms.Clear();
             m_Config.EncryptionAlgorithms.Add(SshAlgorithms.Encryption.Aes256Ctr);
             m_Config.EncryptionAlgorithms.Add(SshAlgorithms.Encryption.Aes256Cbc);
@@ -179,8 +182,9 @@ namespace SBSSHServer
                     credential = e.Password;
                     break;
                 case SshAuthenticationType.ClientPublicKeyQuery:
-                    // Any key may go on to prove itself; it is checked once it comes signed.
-                    return new ClaimsPrincipal();
+                    // Any key the package can check may go on to prove itself; it is checked once
+                    // it comes signed.
+                    return e.PublicKey is UncheckedKeyAlgorithm.KeyBytes ? null : new ClaimsPrincipal();
                 case SshAuthenticationType.ClientPublicKey:
                     authType = SSH_AUTH_TYPE_PUBLICKEY;
                     credential = e.PublicKey.KeyAlgorithmName + " " + e.PublicKey.GetPublicKeyBytes(e.PublicKey.KeyAlgorithmName).ToBase64();
@@ -223,6 +227,50 @@ namespace SBSSHServer
                 OnOpenSubsystem?.Invoke(this, new TElSSHTunnelConnection(channel), subsystem);
                 return Task.CompletedTask;
             };
+        }
+
+        /// <summary>
+        /// A client key type the package cannot check. Listed so that such a key is refused on its
+        /// own and the client goes on to its next key or method: the package would otherwise end
+        /// the connection. It only holds the key's bytes.
+        /// </summary>
+        private class UncheckedKeyAlgorithm : PublicKeyAlgorithm
+        {
+            public UncheckedKeyAlgorithm(string Name) : base(Name, Name, "SHA256")
+            {
+            }
+
+            public override IKeyPair CreateKeyPair() => new KeyBytes(KeyAlgorithmName);
+
+            public override IKeyPair GenerateKeyPair(int? keySizeInBits) => throw new NotSupportedException();
+
+            public override ISigner CreateSigner(IKeyPair keyPair) => throw new NotSupportedException();
+
+            public override IVerifier CreateVerifier(IKeyPair keyPair) => throw new NotSupportedException();
+
+            public class KeyBytes : IKeyPair
+            {
+                private Microsoft.DevTunnels.Ssh.Buffer m_Bytes;
+
+                public KeyBytes(string Name)
+                {
+                    KeyAlgorithmName = Name;
+                }
+
+                public string KeyAlgorithmName { get; }
+
+                public bool HasPrivateKey => false;
+
+                public string Comment { get; set; }
+
+                public void SetPublicKeyBytes(Microsoft.DevTunnels.Ssh.Buffer keyBytes) => m_Bytes = keyBytes;
+
+                public Microsoft.DevTunnels.Ssh.Buffer GetPublicKeyBytes(string algorithmName) => m_Bytes;
+
+                public void Dispose()
+                {
+                }
+            }
         }
 
         private class SubsystemRequestMessage : ChannelRequestMessage

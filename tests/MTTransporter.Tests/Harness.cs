@@ -186,6 +186,7 @@ namespace LorlaVik.MTTransporter.Tests
         public static readonly string Folder = Sftp.NewRoot();
         public static readonly string HostKey = Folder + "hostkey";
         public static readonly string UserKey = Folder + "userkey";
+        public static readonly string Ed25519Key = Folder + "ed25519key";
         public const string Passphrase = "secret";
         public static readonly string UserPublicKey;
 
@@ -193,6 +194,7 @@ namespace LorlaVik.MTTransporter.Tests
         {
             Sftp.Exec("ssh-keygen", "-q -m PEM -t rsa -b 2048 -N " + Passphrase + " -f " + HostKey);
             Sftp.Exec("ssh-keygen", "-q -t rsa -b 2048 -N \"\" -f " + UserKey);
+            Sftp.Exec("ssh-keygen", "-q -t ed25519 -N \"\" -f " + Ed25519Key);
             string[] publicKey = File.ReadAllText(UserKey + ".pub").Split(' ');
             UserPublicKey = publicKey[0] + " " + publicKey[1];
         }

@@ -51,7 +51,8 @@ namespace LorlaVik.MTTransporter.Tests
         [Fact]
         public void OnlyTheUsersMethodsAreOfferedAndAllMustPassWithAll()
         {
-            string keyOnly = string.Format(KeyOnly, Keys.UserKey);
+            // A key of a type the server cannot check (ed25519) is refused alone.
+            string keyOnly = string.Format(KeyOnly, Keys.Ed25519Key + " -i " + Keys.UserKey);
             TestUser user = new TestUser { AuthTypes = "publickey" };
             int port = Sftp.Listen(user);
             Assert.Contains("Remote working directory", Sftp.Run(port, "pwd", null, keyOnly));
