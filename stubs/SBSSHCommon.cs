@@ -16,12 +16,18 @@ namespace SBSSHCommon
     /// </summary>
     public class TElSSHTunnelConnection
     {
-        internal TElSSHTunnelConnection(SshChannel Channel)
+        internal TElSSHTunnelConnection(SshChannel Channel, Action Ended)
         {
             Stream = new SshStream(Channel);
+            this.Ended = Ended;
         }
 
         internal Stream Stream { get; }
+
+        /// <summary>
+        /// Called once the subsystem served on this channel has ended.
+        /// </summary>
+        internal Action Ended { get; }
 
         public void Close()
         {

@@ -24,9 +24,16 @@ namespace SBSSHHandlers
 
         internal void Execute()
         {
-            Serve();
-            if (m_CloseConnection)
-                Connection.Close();
+            try
+            {
+                Serve();
+                if (m_CloseConnection)
+                    Connection.Close();
+            }
+            finally
+            {
+                Connection.Ended();
+            }
         }
     }
 

@@ -46,6 +46,9 @@ namespace SBSSHServer
         private Stream m_Transport;
         private int m_BannerSent;
         private int m_Closed;
+        // The connection itself plus each subsystem still being served; OnCloseConnection follows
+        // when all have ended, as a connection's channels close before it does.
+        private int m_Open = 1;
 
         public TElSSHServer()
         {
@@ -153,7 +156,13 @@ namespace SBSSHServer
             if (Interlocked.Exchange(ref m_Closed, 1) != 0)
                 return;
             m_Transport?.Dispose();
-            OnCloseConnection?.Invoke(this);
+            Release();
+        }
+
+        private void Release()
+        {
+            if (Interlocked.Decrement(ref m_Open) == 0)
+                OnCloseConnection?.Invoke(this);
         }
 
         private static int MethodToAuthType(string Method)
@@ -224,7 +233,8 @@ namespace SBSSHServer
             // The subsystem starts only once the success reply has gone out.
             e.ResponseContinuation = response =>
             {
-                OnOpenSubsystem?.Invoke(this, new TElSSHTunnelConnection(channel), subsystem);
+                Interlocked.Increment(ref m_Open);
+                OnOpenSubsystem?.Invoke(this, new TElSSHTunnelConnection(channel, Release), subsystem);
                 return Task.CompletedTask;
             };
         }

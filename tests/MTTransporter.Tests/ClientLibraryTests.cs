@@ -31,7 +31,7 @@ namespace LorlaVik.MTTransporter.Tests
             }
             finally
             {
-                Assert.True(MTTransporterClientContainer.Reconnect());
+                Assert.True(Engine.Connect(MTTransporterClientContainer.Reconnect));
             }
             Assert.Contains("\"success\":true", Engine.Invoke(Serializer<RetrieveProgressRequest>.ToJson(new RetrieveProgressRequest())));
         }

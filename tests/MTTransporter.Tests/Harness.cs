@@ -4,6 +4,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
 using System.ServiceModel;
 using System.Threading;
 using LorlaVik.MTTransporter.Json;
@@ -22,7 +24,7 @@ namespace LorlaVik.MTTransporter.Tests
     public static class Service
     {
         public const int Port = 18002;
-        public const int Timeout = 3;
+        public const int Timeout = 5;
         public static readonly string Address = Url(Port) + "/MTTransporterService";
         public static readonly string Ini = Globals.GetApplicationPath() + "/mtTransporter.ini";
         public static readonly string IniText = "TRANSPORTER_SOAP_ADDRESS=127.0.0.1:" + Port + "\nENGINE_CALLBACK_TIMEOUT=" + Timeout + "\n";
@@ -74,7 +76,26 @@ namespace LorlaVik.MTTransporter.Tests
             File.WriteAllText(Service.Ini, Service.IniText);
             Globals.Settings.LoadSettings();
             Host = Service.Host(Globals.Settings.SOAPBindingPort);
-            Assert.True(MTTransporterClientContainer.Initialize(Service.Address, new NetworkCredential(), new Callback()));
+            Assert.True(Connect(() => MTTransporterClientContainer.Initialize(Service.Address, new NetworkCredential(), new Callback())));
+        }
+
+        /// <summary>
+        /// Connects through the 001 library. After a client is dropped, Mono 6.8's net.tcp
+        /// listener sometimes stops accepting: its socket accept is no longer pending, and the
+        /// next client waits for the service's greeting forever. The accept is then started again.
+        /// </summary>
+        public static bool Connect(Func<bool> connect)
+        {
+            System.Threading.Tasks.Task<bool> connecting = System.Threading.Tasks.Task.Run(connect);
+            while (!connecting.Wait(5000))
+            {
+                const BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic;
+                object listener = Host.ChannelDispatchers[0].Listener;
+                listener = listener.GetType().GetField("inner_listener", Private)?.GetValue(listener) ?? listener;
+                TcpListener socket = (TcpListener)listener.GetType().GetField("tcp_listener", Private).GetValue(listener);
+                socket.BeginAcceptTcpClient((AsyncCallback)Delegate.CreateDelegate(typeof(AsyncCallback), listener, listener.GetType().GetMethod("TcpListenerAcceptedClient", Private)), socket);
+            }
+            return connecting.Result;
         }
 
         public static void OnNotification(string json)

@@ -86,6 +86,7 @@ namespace LorlaVik.MTTransporter.Tests
             MTTransporterClient other = new MTTransporterClient(new InstanceContext(callback), new NetTcpBinding(), new EndpointAddress(Service.Address));
             try
             {
+                Assert.True(Engine.Connect(() => { other.Open(); return true; }));
                 string response = "";
                 StopListenRequest stop = new StopListenRequest();
                 stop.session_id = "other";
@@ -101,7 +102,7 @@ namespace LorlaVik.MTTransporter.Tests
             finally
             {
                 other.Abort();
-                MTTransporterClientContainer.Reconnect();
+                Engine.Connect(MTTransporterClientContainer.Reconnect);
             }
         }
 
