@@ -80,9 +80,10 @@ namespace LorlaVik.MTTransporter.Tests
         }
 
         /// <summary>
-        /// Connects through the 001 library. After a client is dropped, Mono 6.8's net.tcp
-        /// listener sometimes stops accepting: its socket accept is no longer pending, and the
-        /// next client waits for the service's greeting forever. The accept is then started again.
+        /// Connects through the 001 library. Mono 6.8's net.tcp listener sometimes stops taking
+        /// connections (its asynchronous socket accept never completes), and the client then
+        /// waits for the service's greeting forever. A waiting connection is then accepted here
+        /// and handed to the listener the way its own accept callback does.
         /// </summary>
         public static bool Connect(Func<bool> connect)
         {
@@ -93,7 +94,12 @@ namespace LorlaVik.MTTransporter.Tests
                 object listener = Host.ChannelDispatchers[0].Listener;
                 listener = listener.GetType().GetField("inner_listener", Private)?.GetValue(listener) ?? listener;
                 TcpListener socket = (TcpListener)listener.GetType().GetField("tcp_listener", Private).GetValue(listener);
-                socket.BeginAcceptTcpClient((AsyncCallback)Delegate.CreateDelegate(typeof(AsyncCallback), listener, listener.GetType().GetMethod("TcpListenerAcceptedClient", Private)), socket);
+                while (socket.Pending())
+                    ((Queue<TcpClient>)listener.GetType().GetField("accepted_clients", Private).GetValue(listener)).Enqueue(socket.AcceptTcpClient());
+                SynchronizedCollection<ManualResetEvent> accepting = (SynchronizedCollection<ManualResetEvent>)listener.GetType().GetField("accept_handles", Private).GetValue(listener);
+                lock (accepting.SyncRoot)
+                    foreach (ManualResetEvent waiting in accepting)
+                        waiting.Set();
             }
             return connecting.Result;
         }
