@@ -4,8 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
-using System.Reflection;
 using System.ServiceModel;
 using System.Threading;
 using LorlaVik.MTTransporter.Json;
@@ -80,28 +78,27 @@ namespace LorlaVik.MTTransporter.Tests
         }
 
         /// <summary>
-        /// Connects through the 001 library. Mono 6.8's net.tcp listener sometimes stops taking
-        /// connections (its asynchronous socket accept never completes), and the client then
-        /// waits for the service's greeting forever. A waiting connection is then accepted here
-        /// and handed to the listener the way its own accept callback does.
+        /// Runs a connect through the 001 library; client is the channel it opens, the library's
+        /// own unless named. Under load, Mono 6.8's net.tcp listener sometimes loses a connection
+        /// it has accepted, and the client, whose Open has no time limit under Mono, then waits
+        /// for the service's greeting forever. Such a client is aborted and the connect run again.
         /// </summary>
-        public static bool Connect(Func<bool> connect)
+        public static bool Connect(Func<bool> connect, Func<ICommunicationObject> client = null)
         {
-            System.Threading.Tasks.Task<bool> connecting = System.Threading.Tasks.Task.Run(connect);
-            while (!connecting.Wait(5000))
+            while (true)
             {
-                const BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic;
-                object listener = Host.ChannelDispatchers[0].Listener;
-                listener = listener.GetType().GetField("inner_listener", Private)?.GetValue(listener) ?? listener;
-                TcpListener socket = (TcpListener)listener.GetType().GetField("tcp_listener", Private).GetValue(listener);
-                while (socket.Pending())
-                    ((Queue<TcpClient>)listener.GetType().GetField("accepted_clients", Private).GetValue(listener)).Enqueue(socket.AcceptTcpClient());
-                SynchronizedCollection<ManualResetEvent> accepting = (SynchronizedCollection<ManualResetEvent>)listener.GetType().GetField("accept_handles", Private).GetValue(listener);
-                lock (accepting.SyncRoot)
-                    foreach (ManualResetEvent waiting in accepting)
-                        waiting.Set();
+                System.Threading.Tasks.Task<bool> connecting = System.Threading.Tasks.Task.Run(connect);
+                if (connecting.Wait(10000))
+                    return connecting.Result;
+                (client == null ? MTTransporterClientContainer.GetClientInstance() : client()).Abort();
+                try
+                {
+                    connecting.Wait();
+                }
+                catch (AggregateException)
+                {
+                }
             }
-            return connecting.Result;
         }
 
         public static void OnNotification(string json)

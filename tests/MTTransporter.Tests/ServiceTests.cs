@@ -83,10 +83,15 @@ namespace LorlaVik.MTTransporter.Tests
                 died = Serializer<NotifySessionDied>.FromJson(json);
                 received.Set();
             });
-            MTTransporterClient other = new MTTransporterClient(new InstanceContext(callback), new NetTcpBinding(), new EndpointAddress(Service.Address));
+            MTTransporterClient other = null;
             try
             {
-                Assert.True(Engine.Connect(() => { other.Open(); return true; }));
+                Assert.True(Engine.Connect(() =>
+                {
+                    other = new MTTransporterClient(new InstanceContext(callback), new NetTcpBinding(), new EndpointAddress(Service.Address));
+                    other.Open();
+                    return true;
+                }, () => other));
                 string response = "";
                 StopListenRequest stop = new StopListenRequest();
                 stop.session_id = "other";
@@ -101,7 +106,7 @@ namespace LorlaVik.MTTransporter.Tests
             }
             finally
             {
-                other.Abort();
+                other?.Abort();
                 Engine.Connect(MTTransporterClientContainer.Reconnect);
             }
         }
