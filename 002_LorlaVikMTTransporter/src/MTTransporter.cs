@@ -262,9 +262,10 @@ namespace LorlaVik.MTTransporter
                 binding.ReceiveTimeout = TimeSpan.MaxValue;
                 this.selfHost.AddServiceEndpoint(typeof(IMTTransporter), binding, "MTTransporterService");
                 System.ServiceModel.Description.ServiceMetadataBehavior smb = new System.ServiceModel.Description.ServiceMetadataBehavior();
-                // Publishes metadata over HTTP GET so the management client can fetch the WSDL
-                // from the base address.
+                // Publishes metadata over HTTP GET so the management client can fetch the WSDL;
+                // the base address is net.tcp, so it is served over HTTP on the next port.
                 smb.HttpGetEnabled = true;
+                smb.HttpGetUrl = new Uri("http://" + Globals.Settings.SOAPBindingAddress.ToString() + ":" + (Globals.Settings.SOAPBindingPort + 1).ToString() + "/LorlaVik/MTTransporterSvc");
                 this.selfHost.Description.Behaviors.Add(smb);
                 this.selfHost.Open();
                 

@@ -32,12 +32,21 @@ namespace LorlaVik.MTTransporter.Tests
             return "net.tcp://127.0.0.1:" + port + "/LorlaVik/MTTransporterSvc";
         }
 
+        public static string Wsdl(int port)
+        {
+            return "http://127.0.0.1:" + (port + 1) + "/LorlaVik/MTTransporterSvc";
+        }
+
         public static ServiceHost Host(int port)
         {
             ServiceHost host = new ServiceHost(typeof(MTTransporterSvc), new Uri(Url(port)));
             NetTcpBinding binding = new NetTcpBinding();
             binding.ReceiveTimeout = TimeSpan.MaxValue;
             host.AddServiceEndpoint(typeof(IMTTransporter), binding, "MTTransporterService");
+            System.ServiceModel.Description.ServiceMetadataBehavior smb = new System.ServiceModel.Description.ServiceMetadataBehavior();
+            smb.HttpGetEnabled = true;
+            smb.HttpGetUrl = new Uri(Wsdl(port));
+            host.Description.Behaviors.Add(smb);
             host.Open();
             return host;
         }

@@ -149,6 +149,15 @@ namespace LorlaVik.MTTransporter.Tests
         }
 
         [Fact]
+        public void TheWsdlIsServedOverHttpOnTheNextPort()
+        {
+            Assert.Equal(CommunicationState.Opened, Engine.Host.State);
+            string wsdl = new System.Net.WebClient().DownloadString(Service.Wsdl(Service.Port) + "?wsdl");
+            Assert.Contains("operation name=\"Invoke\"", wsdl);
+            Assert.Contains(Service.Address, wsdl);
+        }
+
+        [Fact]
         public void InstallerRegistersTheServiceUnderItsAssemblyTitle()
         {
             Installer installer = new TransporterServiceInstaller();
