@@ -108,7 +108,8 @@ namespace LorlaVik.MTTransporter
                 }
                 // Notifications dequeued while no engine is connected are dropped, not put back on
                 // the queue.
-                if (s_Callback == null || Globals.ShuttingDown)
+                IMTTransporterCallback callback = s_Callback;
+                if (callback == null || Globals.ShuttingDown)
                 {
                     if (!bPingNotification)
                     {
@@ -119,7 +120,7 @@ namespace LorlaVik.MTTransporter
                 {
                     try
                     {
-                        s_Callback.Notify(notification);
+                        callback.Notify(notification);
                     }
                     catch (Exception ex)
                     {
@@ -131,12 +132,11 @@ namespace LorlaVik.MTTransporter
                                 errmsg, System.Diagnostics.EventLogEntryType.Error);
                             // On any send failure the channel is closed and cleared, so later
                             // requests fail fast in NotifyAndWaitForResult instead of waiting out
-                            // the timeout.
-                            if (s_Callback != null)
-                            {
-                                try { if (s_Callback != null) ((ICommunicationObject)s_Callback).Close(); } catch { }
-                                s_Callback = null;
-                            }
+                            // the timeout. An engine that took over meanwhile keeps its channel,
+                            // listeners and sessions.
+                            try { ((ICommunicationObject)callback).Close(); } catch { }
+                            if (System.Threading.Interlocked.CompareExchange(ref s_Callback, null, callback) != callback)
+                                continue;
                             // Wake up any stanzas that are in-progress and failing, so they do not hang around blocking dispose
                             lock (s_PendingRequestsLock)
                             {

@@ -550,8 +550,8 @@ namespace LorlaVik.MTTransporter
                 FileMode mode;
                 // Maps the client's open-mode bits to a FileMode. Bit 8 together with 0x10 creates
                 // or truncates. Bit 8 together with 0x20 refuses an existing file with code 11
-                // ("File already exists" in the error map). Bit 8 alone also creates. 0x80 opens
-                // or creates. Anything else opens an existing file only.
+                // ("File already exists" in the error map). Bit 8 alone opens or creates without
+                // truncating, as 0x80 does. Anything else opens an existing file only.
                 if ((Modes & 8) == 8 && (Modes & 0x10) == 16)
                 {
                     mode = FileMode.Create;
@@ -570,7 +570,7 @@ namespace LorlaVik.MTTransporter
                 }
                 else if ((Modes & 8) == 8)
                 {
-                    mode = FileMode.Create;
+                    mode = FileMode.OpenOrCreate;
                 }
                 else if ((Modes & 0x80) == 128)
                 {
@@ -871,8 +871,9 @@ namespace LorlaVik.MTTransporter
         /// </summary>
         private static string SFTPErrorCodeToString(int ErrorCode)
         {
-            // The Count check and the Adds are not synchronized, so two sessions reporting their
-            // first error at the same moment could both try to fill the map.
+            // The Count check and the Adds run under the map's lock, so two sessions reporting
+            // their first error at the same moment fill it once.
+            lock (s_SFTPErrorMap)
             if (s_SFTPErrorMap.Count == 0)
             {
                 s_SFTPErrorMap.Add(5, "SFTP: Bad message");
@@ -1170,8 +1171,8 @@ namespace LorlaVik.MTTransporter
 
         /// <summary>
         /// Turns a client path into either a local disk path (toLocal) or a client-facing absolute
-        /// path. Backslashes become slashes, and the path is split into at most 1024 pieces. "."
-        /// and empty segments are dropped. ".." pops the previous segment and is ignored at the
+        /// path. Backslashes become slashes, and the path is split at every slash. "." and empty
+        /// segments are dropped. ".." pops the previous segment and is ignored at the
         /// top, so the result can never climb above the root. Example: "/a/../../b/./c" gives
         /// segments [b, c], which becomes m_RootPath + "b\c" locally or "/b/c" for the client. Only
         /// the first segment is swapped between a mailbox's client name and its disk name.
@@ -1183,7 +1184,7 @@ namespace LorlaVik.MTTransporter
             string[] array = text.Split(new char[1]
             {
                 '/'
-            }, 1024);
+            });
             ArrayList arrayList = new ArrayList();
             for (int i = 0; i < array.Length; i++)
             {

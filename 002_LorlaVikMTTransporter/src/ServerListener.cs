@@ -12,7 +12,8 @@ namespace LorlaVik.MTTransporter
 {
     /// <summary>
     /// One TCP accept loop per ID. s_Listeners maps each ID to its live listener; an entry is added
-    /// in the constructor and removed in Dispose, and every access goes through s_ListenersLock.
+    /// in the constructor and removed in Dispose or when Start fails, and every access goes through
+    /// s_ListenersLock.
     /// </summary>
     public class ServerListener : IDisposable
     {
@@ -234,8 +235,8 @@ namespace LorlaVik.MTTransporter
             // add to list
             lock (s_ListenersLock)
             {
-                // The registration happens in the constructor; if Start throws afterwards, the
-                // failed instance stays registered under its ID.
+                // The registration happens in the constructor; if Start throws afterwards, it
+                // removes the ID again.
                 s_Listeners.Add(m_ID, this);
             }
             // create listener thread
@@ -262,6 +263,10 @@ namespace LorlaVik.MTTransporter
             catch (System.Exception e)
             {
                 log.Error("ServerListener::Start failed (" + m_ID + ") " + e.Message);
+                lock (s_ListenersLock)
+                {
+                    s_Listeners.Remove(m_ID);
+                }
                 throw e;
             }
         }

@@ -26,8 +26,7 @@ namespace LorlaVik.MTTransporter
         public int EngineCallbackTimeout { get { return m_EngineCallbackTimeout; } }
 
         /// <summary>
-        /// Returns false if reading or parsing throws, in which case defaults are restored first,
-        /// but values applied before the failure stay in place.
+        /// Returns false if reading or parsing throws, in which case the defaults are restored.
         /// </summary>
         public bool LoadSettings()
         {
@@ -54,7 +53,7 @@ namespace LorlaVik.MTTransporter
 
                     // Collect all properties into a hashtable
                     Hashtable h = new Hashtable();
-                    StreamReader reader = new StreamReader(path);
+                    using StreamReader reader = new StreamReader(path);
                     string line = null;
                     while ((line = reader.ReadLine()) != null)
                     {
@@ -66,22 +65,20 @@ namespace LorlaVik.MTTransporter
                             log.Debug("   " + line);
                             if (!line.StartsWith(";") && !line.StartsWith("#"))
                             {
-                                // Splits only at the first '=', so values may contain '='. Keys
-                                // keep any spaces before the '=', so "KEY = 1" is stored as "KEY "
-                                // and is not matched.
+                                // Splits only at the first '=', so values may contain '='. Spaces
+                                // around the '=' are trimmed, so "KEY = 1" is stored as "KEY".
                                 string[] components = line.Split(new char[] { '=' }, 2);
                                 if (components.Length > 1)
                                 {
                                     log.Debug("     adding " + components[0] + " : " + components[1]);
                                     // A duplicate key makes Hashtable.Add throw, which abandons
                                     // the rest of the load.
-                                    h.Add(components[0], components[1]);
+                                    h.Add(components[0].Trim(), components[1].Trim());
                                 }
                             }
                         }
                     }
-                    // Skipped if an exception occurs while reading, leaving the file handle open
-                    // until it is collected.
+                    // If an exception occurs while reading, the using declaration closes the file.
                     reader.Close();
 
                     // Apply relevant properties from hashtable
@@ -118,6 +115,7 @@ namespace LorlaVik.MTTransporter
             catch (Exception ex)
             {
                 log.Error("LoadSettings caught exception, using default:" + ex.Message);
+                RestoreDefaults();
             }
 
             return bRet;

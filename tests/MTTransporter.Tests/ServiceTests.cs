@@ -4,6 +4,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Runtime.Remoting.Messaging;
+using System.Runtime.Remoting.Proxies;
 using System.ServiceModel;
 using System.ServiceProcess;
 using System.Threading;
@@ -33,7 +35,7 @@ namespace LorlaVik.MTTransporter.Tests
             Settings settings = new Settings();
             try
             {
-                File.WriteAllText(Service.Ini, "; comment\ntransporter_soap_address=localhost:9100\nENGINE_CALLBACK_TIMEOUT=7\n");
+                File.WriteAllText(Service.Ini, "; comment\ntransporter_soap_address=localhost:9100\nENGINE_CALLBACK_TIMEOUT = 7\n");
                 Assert.True(settings.LoadSettings());
                 Assert.Equal("LOCALHOST", settings.SOAPBindingAddress);
                 Assert.Equal(9100, settings.SOAPBindingPort);
@@ -109,6 +111,41 @@ namespace LorlaVik.MTTransporter.Tests
                 other?.Abort();
                 Engine.Connect(MTTransporterClientContainer.Reconnect);
             }
+
+            // A send to the replaced engine that fails only after the takeover leaves the new
+            // engine's channel and listeners alone.
+            StalledCallback stalled = new StalledCallback();
+            StopListenRequest stopOld = new StopListenRequest();
+            stopOld.session_id = "listener" + Sftp.Listen(new TestUser());
+            typeof(MTTransporterSvc).GetField("s_Callback", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, stalled.GetTransparentProxy());
+            Engine.Invoke(Serializer<StopListenRequest>.ToJson(stopOld));
+            Assert.True(stalled.Sending.WaitOne(10000));
+            Assert.True(Engine.Connect(MTTransporterClientContainer.Reconnect));
+            port = Sftp.Listen(new TestUser());
+            stalled.Release.Set();
+            Assert.Contains("Remote working directory", Sftp.Run(port, "pwd"));
+        }
+
+        /// <summary>
+        /// An engine's callback channel whose send stalls until released, then times out.
+        /// </summary>
+        private class StalledCallback : RealProxy
+        {
+            public readonly ManualResetEvent Sending = new ManualResetEvent(false), Release = new ManualResetEvent(false);
+
+            public StalledCallback() : base(typeof(IMTTransporterCallback))
+            {
+            }
+
+            public override IMessage Invoke(IMessage message)
+            {
+                IMethodCallMessage call = (IMethodCallMessage)message;
+                if (call.MethodName != "Notify")
+                    return new ReturnMessage(null, null, 0, call.LogicalCallContext, call);
+                Sending.Set();
+                Release.WaitOne();
+                return new ReturnMessage(new System.TimeoutException(), call);
+            }
         }
 
         [Fact]
@@ -118,6 +155,7 @@ namespace LorlaVik.MTTransporter.Tests
             Assert.Contains("Welcome listener" + port, Sftp.Run(port, "pwd"));
             Assert.Contains("duplicate listener ID", Sftp.StartListen("listener" + port, port + 1000));
             Assert.Matches("\"error_msg\":\".+\",\"success\":false", Sftp.StartListen("bad-interface", port + 1000, "no-such-interface"));
+            Assert.Contains("\"success\":true", Sftp.StartListen("bad-interface", port + 1000));
 
             StopListenRequest stop = new StopListenRequest();
             stop.session_id = "listener" + port;

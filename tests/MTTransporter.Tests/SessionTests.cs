@@ -112,6 +112,11 @@ namespace LorlaVik.MTTransporter.Tests
             Sftp.Run(port, "put " + local + " up.txt");
             Assert.Equal("upload me", File.ReadAllText(user.Login.root_path + "up.txt"));
             Assert.Equal(user.Login.root_path + "up.txt", Engine.WaitFor<NotifyFileReceived>(MessageCode.FileReceived).file_path);
+
+            // A resumed upload opens the existing file without truncating it.
+            File.WriteAllText(user.Login.root_path + "part.txt", "upload");
+            Sftp.Run(port, "reput " + local + " part.txt");
+            Assert.Equal("upload me", File.ReadAllText(user.Login.root_path + "part.txt"));
         }
 
         [Fact]
@@ -196,10 +201,11 @@ namespace LorlaVik.MTTransporter.Tests
             string secret = Path.GetDirectoryName(user.Login.root_path.TrimEnd('/')) + "/secret-" + Guid.NewGuid().ToString("N");
             File.WriteAllText(secret, "outside");
             int port = Sftp.Listen(user);
-            string output = Sftp.Run(port, "cd sub\nls -l a.txt\ncd a.txt\ncd ../../..\npwd\nget ../" + Path.GetFileName(secret) + " " + Sftp.NewRoot() + "x");
+            string output = Sftp.Run(port, "cd sub\nls -l a.txt\ncd a.txt\ncd ../../..\npwd\nget ../" + Path.GetFileName(secret) + " " + Sftp.NewRoot() + "x\ncd " + new string('/', 1100) + "sub\npwd");
             Assert.Matches("-rw-rw-rw- .* 5 .*a.txt", output);
             Assert.Contains("is not a directory", output);
             Assert.Contains("Remote working directory: /\n", output);
+            Assert.Contains("Remote working directory: /sub\n", output);
             Assert.Contains("not found", output);
             Assert.Empty(Engine.All<NotifyFileSent>(MessageCode.FileSent));
         }
