@@ -10,7 +10,7 @@ using Xunit;
 namespace LorlaVik.MTTransporter.Tests
 {
     /// <summary>
-    /// The engine-side library, 001_MTTransporter.
+    /// The engine-side library, MTTransporter.
     /// </summary>
     public class ClientLibraryTests
     {
