@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.ServiceModel;
 namespace LorlaVik.MTTransporter
 {
 	public class MailboxMapping
@@ -160,27 +159,5 @@ namespace LorlaVik.MTTransporter
 			return bResult;
 		}
 		static readonly log4net.ILog log = log4net.LogManager.GetLogger(typeof(UserInfo));
-	}
-	/// <summary>
-	/// SessionMode.Required with a callback contract needs a session binding, because Notify
-	/// travels back over that same session.
-	/// </summary>
-	[ServiceContract(Namespace = "http://LorlaVik.MTTransporter",
-	                 SessionMode = SessionMode.Required,
-					 CallbackContract = typeof(IMTTransporterCallback))]
-	public interface IMTTransporter
-	{
-		[OperationContract()]
-        bool Invoke(string jsonRequest, ref string jsonResponse);
-	}
-
-	public interface IMTTransporterCallback : IClientChannel
-	{
-		/// <summary>
-		/// The call is one-way, so the server does not wait for the front end, and no errors come
-		/// back to it.
-		/// </summary>
-		[OperationContract(IsOneWay = true)]
-		void Notify(string jsonNotification);
 	}
 }
