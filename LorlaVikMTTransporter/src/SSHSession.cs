@@ -199,7 +199,7 @@ namespace LorlaVik.MTTransporter
         private void Server_OnOpenSubsystem(object Sender, TElSSHTunnelConnection Connection, string Subsystem)
         {
             log.Info("Subsystem " + Subsystem + " opened (" + m_ID + ") for user " + m_User.Name);
-            SFTPSession sftp = new SFTPSession(Connection, m_ID, m_User.RootPath, m_User.CanSendFiles, m_User.CanReceiveFiles, m_User.CanReplacesFiles, m_User.MapMailboxes, m_User.MailboxMapping);
+            SFTPSession sftp = new SFTPSession(Connection, m_ID, m_User.RootPath, m_User.CanSendFiles, m_User.CanReceiveFiles, m_User.CanReplaceFiles, m_User.MapMailboxes, m_User.MailboxMapping);
             sftp.OnSFTPError += (sender, code, message, warningOnly) => m_SessionError?.Invoke(this, code, message, true, warningOnly);
             sftp.FileSent += (sender, fileInfo) => m_FileSent?.Invoke(this, fileInfo);
             sftp.FileReceived += (sender, fileInfo) => m_FileReceived?.Invoke(this, fileInfo);

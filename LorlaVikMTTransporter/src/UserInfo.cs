@@ -108,7 +108,7 @@ namespace LorlaVik.MTTransporter
 			get { return m_CanReceiveFiles; }
 		}
 		private bool m_CanReplaceFiles = false;
-		public bool CanReplacesFiles
+		public bool CanReplaceFiles
 		{
 			get { return m_CanReplaceFiles; }
 		}
