@@ -13,6 +13,7 @@ using System.ServiceProcess;
 using System.Configuration.Install;
 using log4net;
 using log4net.Config;
+using SBSSHServer;
 
 namespace LorlaVik.MTTransporter
 {
@@ -93,13 +94,13 @@ namespace LorlaVik.MTTransporter
             {
                 case 1:
                     return "Rhosts";
-                case 2:
+                case TElSSHServer.SSH_AUTH_TYPE_PUBLICKEY:
                     return "PublicKey";
-                case 4:
+                case TElSSHServer.SSH_AUTH_TYPE_PASSWORD:
                     return "Password";
                 case 8:
                     return "Hostbased";
-                case 16:
+                case TElSSHServer.SSH_AUTH_TYPE_KEYBOARD:
                     return "Keyboard-interactive";
             }
             log.Warn("AuthTypeToStr: Unknown format: " + AuthType.ToString());

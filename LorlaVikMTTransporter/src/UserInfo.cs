@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using SBSSHServer;
 namespace LorlaVik.MTTransporter
 {
 	public class MailboxMapping
@@ -55,11 +56,11 @@ namespace LorlaVik.MTTransporter
 			log.Debug("UserInfo(): inName=" + inName + ", inAuths=" + inAuths);
 			Name = inName;
 			if (inAuths.IndexOf("password") >= 0)
-				AuthTypes |= 4;
+				AuthTypes |= TElSSHServer.SSH_AUTH_TYPE_PASSWORD;
 			if (inAuths.IndexOf("publickey") >= 0)
-				AuthTypes |= 2;
+				AuthTypes |= TElSSHServer.SSH_AUTH_TYPE_PUBLICKEY;
 			if (inAuths.IndexOf("keyboard") >= 0)
-				AuthTypes |= 16;
+				AuthTypes |= TElSSHServer.SSH_AUTH_TYPE_KEYBOARD;
 			// The leading space means "all" counts only after another word, so "password all" sets
 			// the flag and "all" alone does not.
 			RequireAllAuth = inAuths.IndexOf(" all") >= 0;
