@@ -798,7 +798,7 @@ namespace LorlaVik.MTTransporter
                         {
                             log.Debug("Server_OnRenameFile (" + m_ID + ") Detected rename of resumeable file, firing received notification");
                             m_PendingResumeables.Remove(text);
-                            value.Path = StripResumeablePrefix(value.Path);
+                            value.Path = StripResumeableSuffix(value.Path);
                             if (m_OnFileReceived != null)
                             {
                                 m_OnFileReceived(this, value);
@@ -959,7 +959,7 @@ namespace LorlaVik.MTTransporter
         /// <summary>
         /// Cuts at the last ".filepart". Example: "C:\in\a.txt.filepart" gives "C:\in\a.txt".
         /// </summary>
-        private static string StripResumeablePrefix(string fileName)
+        private static string StripResumeableSuffix(string fileName)
         {
             if (IsResumeableFile(fileName))
             {
@@ -1265,9 +1265,9 @@ namespace LorlaVik.MTTransporter
         /// is left-padded to at least 8 characters, so larger sizes simply widen the line. Example:
         /// a 1234-byte file gives "-rw-r--r--    1 user     group        1234 Jan 05 14:03 name".
         /// </summary>
-        private string UnixPath(TElSftpFileInfo info)
+        private string UnixLongName(TElSftpFileInfo info)
         {
-            log.Debug("UnixPath (" + m_ID + ")");
+            log.Debug("UnixLongName (" + m_ID + ")");
             string text = "";
             text += (info.Attributes.Directory ? "d" : "-");
             text += (info.Attributes.UserRead ? "r" : "-");
@@ -1352,7 +1352,7 @@ namespace LorlaVik.MTTransporter
             // The same IncludedAttributes value is used in GetAttributes, so the listing and stat
             // replies carry the same attribute fields.
             attributes.IncludedAttributes = 481;
-            info.LongName = UnixPath(info);
+            info.LongName = UnixLongName(info);
             ErrorCode = 0;
         }
 
