@@ -118,12 +118,12 @@ namespace LorlaVik.MTTransporter
             [MethodImpl(MethodImplOptions.Synchronized)]
             add
             {
-                m_OnFileSent = (FileSentHandler)Delegate.Combine(m_OnFileSent, value);
+                m_OnFileSent += value;
             }
             [MethodImpl(MethodImplOptions.Synchronized)]
             remove
             {
-                m_OnFileSent = (FileSentHandler)Delegate.Remove(m_OnFileSent, value);
+                m_OnFileSent -= value;
             }
         }
 
@@ -132,12 +132,12 @@ namespace LorlaVik.MTTransporter
             [MethodImpl(MethodImplOptions.Synchronized)]
             add
             {
-                m_OnFileReceived = (FileReceivedHandler)Delegate.Combine(m_OnFileReceived, value);
+                m_OnFileReceived += value;
             }
             [MethodImpl(MethodImplOptions.Synchronized)]
             remove
             {
-                m_OnFileReceived = (FileReceivedHandler)Delegate.Remove(m_OnFileReceived, value);
+                m_OnFileReceived -= value;
             }
         }
 
@@ -146,12 +146,12 @@ namespace LorlaVik.MTTransporter
             [MethodImpl(MethodImplOptions.Synchronized)]
             add
             {
-                m_OnSFTPError = (OnSFTPErrorHandler)Delegate.Combine(m_OnSFTPError, value);
+                m_OnSFTPError += value;
             }
             [MethodImpl(MethodImplOptions.Synchronized)]
             remove
             {
-                m_OnSFTPError = (OnSFTPErrorHandler)Delegate.Remove(m_OnSFTPError, value);
+                m_OnSFTPError -= value;
             }
         }
 
@@ -160,12 +160,12 @@ namespace LorlaVik.MTTransporter
             [MethodImpl(MethodImplOptions.Synchronized)]
             add
             {
-                m_OnDirectoryCreated = (DirectoryCreatedHandler)Delegate.Combine(m_OnDirectoryCreated, value);
+                m_OnDirectoryCreated += value;
             }
             [MethodImpl(MethodImplOptions.Synchronized)]
             remove
             {
-                m_OnDirectoryCreated = (DirectoryCreatedHandler)Delegate.Remove(m_OnDirectoryCreated, value);
+                m_OnDirectoryCreated -= value;
             }
         }
 
@@ -174,12 +174,12 @@ namespace LorlaVik.MTTransporter
             [MethodImpl(MethodImplOptions.Synchronized)]
             add
             {
-                m_OnFileDirectoryDeleted = (FileDirectoryDeletedHandler)Delegate.Combine(m_OnFileDirectoryDeleted, value);
+                m_OnFileDirectoryDeleted += value;
             }
             [MethodImpl(MethodImplOptions.Synchronized)]
             remove
             {
-                m_OnFileDirectoryDeleted = (FileDirectoryDeletedHandler)Delegate.Remove(m_OnFileDirectoryDeleted, value);
+                m_OnFileDirectoryDeleted -= value;
             }
         }
 
@@ -188,12 +188,12 @@ namespace LorlaVik.MTTransporter
             [MethodImpl(MethodImplOptions.Synchronized)]
             add
             {
-                m_OnFileDirectoryRenamed = (FileDirectoryRenamedHandler)Delegate.Combine(m_OnFileDirectoryRenamed, value);
+                m_OnFileDirectoryRenamed += value;
             }
             [MethodImpl(MethodImplOptions.Synchronized)]
             remove
             {
-                m_OnFileDirectoryRenamed = (FileDirectoryRenamedHandler)Delegate.Remove(m_OnFileDirectoryRenamed, value);
+                m_OnFileDirectoryRenamed -= value;
             }
         }
 
@@ -204,7 +204,7 @@ namespace LorlaVik.MTTransporter
         /// </summary>
         public SFTPSession(TElSSHTunnelConnection conn, string inID, string inRootPath, bool inCanSendFiles, bool inCanReceiveFiles, bool inCanReplaceFiles, bool inMapMailboxes, List<MailboxMapping> inMailboxMapping)
         {
-            log.Debug(string.Concat("SFTPSession() (", inID, "), root path: ", inRootPath, ", map mailboxes: ", inMapMailboxes));
+            log.Debug("SFTPSession() (" + inID + "), root path: " + inRootPath + ", map mailboxes: " + inMapMailboxes);
             m_ID = inID;
             m_RootPath = inRootPath;
             m_CanSendFiles = inCanSendFiles;
@@ -213,26 +213,26 @@ namespace LorlaVik.MTTransporter
             m_MapMailboxes = inMapMailboxes;
             m_MailboxMap = inMailboxMapping;
             m_thread = new TElSSHSubsystemThread(new TElSFTPSSHSubsystemHandler(conn, true), conn, true);
-            TElSFTPSSHSubsystemHandler tElSFTPSSHSubsystemHandler = (TElSFTPSSHSubsystemHandler)(object)m_thread.Handler;
-            tElSFTPSSHSubsystemHandler.Server.OnClose += Server_OnClose;
-            tElSFTPSSHSubsystemHandler.Server.OnCloseHandle += Server_OnCloseHandle;
-            tElSFTPSSHSubsystemHandler.Server.OnCreateDirectory += Server_OnCreateDirectory;
-            tElSFTPSSHSubsystemHandler.Server.OnError += Server_OnSFTPError;
-            tElSFTPSSHSubsystemHandler.Server.OnFindClose += Server_OnFindClose;
-            tElSFTPSSHSubsystemHandler.Server.OnFindFirst += Server_OnFindFirst;
-            tElSFTPSSHSubsystemHandler.Server.OnFindNext += Server_OnFindNext;
-            tElSFTPSSHSubsystemHandler.Server.OnOpen += Server_OnOpen;
-            tElSFTPSSHSubsystemHandler.Server.OnOpenFile += Server_OnOpenFile;
-            tElSFTPSSHSubsystemHandler.Server.OnReadFile += Server_OnReadFile;
-            tElSFTPSSHSubsystemHandler.Server.OnRemove += Server_OnRemove;
-            tElSFTPSSHSubsystemHandler.Server.OnRenameFile += Server_OnRenameFile;
-            tElSFTPSSHSubsystemHandler.Server.OnRequestAbsolutePath += Server_OnRequestAbsolutePath;
-            tElSFTPSSHSubsystemHandler.Server.OnRequestAttributes += Server_OnRequestAttributes;
-            tElSFTPSSHSubsystemHandler.Server.OnRequestAttributes2 += Server_OnRequestAttributes2;
-            tElSFTPSSHSubsystemHandler.Server.OnWriteFile += Server_OnWriteFile;
+            TElSFTPSSHSubsystemHandler handler = (TElSFTPSSHSubsystemHandler)m_thread.Handler;
+            handler.Server.OnClose += Server_OnClose;
+            handler.Server.OnCloseHandle += Server_OnCloseHandle;
+            handler.Server.OnCreateDirectory += Server_OnCreateDirectory;
+            handler.Server.OnError += Server_OnSFTPError;
+            handler.Server.OnFindClose += Server_OnFindClose;
+            handler.Server.OnFindFirst += Server_OnFindFirst;
+            handler.Server.OnFindNext += Server_OnFindNext;
+            handler.Server.OnOpen += Server_OnOpen;
+            handler.Server.OnOpenFile += Server_OnOpenFile;
+            handler.Server.OnReadFile += Server_OnReadFile;
+            handler.Server.OnRemove += Server_OnRemove;
+            handler.Server.OnRenameFile += Server_OnRenameFile;
+            handler.Server.OnRequestAbsolutePath += Server_OnRequestAbsolutePath;
+            handler.Server.OnRequestAttributes += Server_OnRequestAttributes;
+            handler.Server.OnRequestAttributes2 += Server_OnRequestAttributes2;
+            handler.Server.OnWriteFile += Server_OnWriteFile;
             // The protocol version setting must be in place before Resume, while no client has
             // negotiated yet.
-            tElSFTPSSHSubsystemHandler.Server.Versions = 120;
+            handler.Server.Versions = 120;
             log.Info("SFTP server started (" + m_ID + ")");
             m_thread.Resume();
         }
@@ -272,49 +272,49 @@ namespace LorlaVik.MTTransporter
             {
                 ErrorCode = 0;
                 Comment = "";
-                SFTPFileInfo sFTPFileInfo = (SFTPFileInfo)Data;
-                sFTPFileInfo.CloseTime = DateTime.Now;
-                if (sFTPFileInfo.File != null)
+                SFTPFileInfo openFile = (SFTPFileInfo)Data;
+                openFile.CloseTime = DateTime.Now;
+                if (openFile.File != null)
                 {
-                    sFTPFileInfo.File.Close();
-                    sFTPFileInfo.File = null;
+                    openFile.File.Close();
+                    openFile.File = null;
                 }
                 // Untracking here keeps Cleanup from closing this stream a second time.
-                m_OpenFileHandles.Remove(sFTPFileInfo);
+                m_OpenFileHandles.Remove(openFile);
                 // Progress properties must stop pointing at a closed transfer, or callers would
                 // keep seeing it as active.
-                if (m_Progress_LastSendInfo == sFTPFileInfo)
+                if (m_Progress_LastSendInfo == openFile)
                 {
                     m_Progress_LastSendInfo = null;
                 }
-                if (m_Progress_LastReceiveInfo == sFTPFileInfo)
+                if (m_Progress_LastReceiveInfo == openFile)
                 {
                     m_Progress_LastReceiveInfo = null;
                 }
-                if (sFTPFileInfo.BytesRead > sFTPFileInfo.BytesWritten)
+                if (openFile.BytesRead > openFile.BytesWritten)
                 {
                     if (m_OnFileSent != null)
                     {
-                        m_OnFileSent(this, sFTPFileInfo);
+                        m_OnFileSent(this, openFile);
                     }
                 }
-                else if (sFTPFileInfo.BytesWritten > sFTPFileInfo.BytesRead)
+                else if (openFile.BytesWritten > openFile.BytesRead)
                 {
                     // Uploads ending in ".filepart" are parked by path until a rename completes
                     // them. A second upload to the same path replaces the parked entry rather than
                     // throwing on a duplicate key.
-                    if (IsResumeableFile(sFTPFileInfo.Path))
+                    if (IsResumeableFile(openFile.Path))
                     {
                         log.Debug("Server_OnCloseHandle (" + m_ID + "): Received resumeable file, wait for rename before firing received");
-                        if (m_PendingResumeables.ContainsKey(sFTPFileInfo.Path))
+                        if (m_PendingResumeables.ContainsKey(openFile.Path))
                         {
-                            m_PendingResumeables.Remove(sFTPFileInfo.Path);
+                            m_PendingResumeables.Remove(openFile.Path);
                         }
-                        m_PendingResumeables.Add(sFTPFileInfo.Path, sFTPFileInfo);
+                        m_PendingResumeables.Add(openFile.Path, openFile);
                     }
                     else if (m_OnFileReceived != null)
                     {
-                        m_OnFileReceived(this, sFTPFileInfo);
+                        m_OnFileReceived(this, openFile);
                     }
                 }
             }
@@ -338,12 +338,12 @@ namespace LorlaVik.MTTransporter
             log.Debug("Server_OnCreateDirectory (" + m_ID + ") Path: " + Path);
             // Canonicalizing happens outside the try block, so an exception there would escape the
             // callback.
-            string text = CanonicalizePath(Path, toLocal: true);
+            string localPath = CanonicalizePath(Path, toLocal: true);
             try
             {
                 ErrorCode = 0;
                 Comment = "";
-                if (!HasWritePermissions(text))
+                if (!HasWritePermissions(localPath))
                 {
                     ErrorCode = 3;
                     Comment = "SFTP Server failed to create directory: Permission denied";
@@ -352,7 +352,7 @@ namespace LorlaVik.MTTransporter
                 }
                 // Directory.CreateDirectory succeeds silently if the folder already exists, and
                 // the event still fires.
-                Directory.CreateDirectory(text);
+                Directory.CreateDirectory(localPath);
                 if (m_OnDirectoryCreated != null)
                 {
                     m_OnDirectoryCreated(this, Path);
@@ -400,19 +400,19 @@ namespace LorlaVik.MTTransporter
         private void Server_OnFindFirst(object Sender, string Path, ref object Data, TElSftpFileInfo Info, ref int ErrorCode, ref string Comment)
         {
             log.Debug("Server_OnFindFirst (" + m_ID + ") Path = " + Path);
-            string text = CanonicalizePath(Path, toLocal: true);
+            string localPath = CanonicalizePath(Path, toLocal: true);
             try
             {
                 ErrorCode = 0;
                 Comment = "";
-                if (Directory.Exists(text))
+                if (Directory.Exists(localPath))
                 {
-                    string[] directories = Directory.GetDirectories(text);
-                    int num = 0;
-                    int num2 = 0;
+                    string[] directories = Directory.GetDirectories(localPath);
+                    int dirCount = 0;
+                    int fileCount = 0;
                     // Exact string comparison. The client root canonicalizes to m_RootPath itself,
                     // so this matches it precisely.
-                    m_dirListIsRootLevel = text.CompareTo(m_RootPath) == 0;
+                    m_dirListIsRootLevel = localPath.CompareTo(m_RootPath) == 0;
                     // Below the root, the rights shown for every entry come from the first mapping
                     // whose DiskName prefixes the root-relative path. If no mapping matches,
                     // everything is shown without read or write rights.
@@ -420,14 +420,13 @@ namespace LorlaVik.MTTransporter
                     {
                         m_dirListCanRead = false;
                         m_dirListCanWrite = false;
-                        string value = text;
-                        value = value.Remove(0, m_RootPath.Length);
-                        foreach (MailboxMapping item in m_MailboxMap)
+                        string relativePath = localPath.Remove(0, m_RootPath.Length);
+                        foreach (MailboxMapping mapping in m_MailboxMap)
                         {
-                            if (value.StartsWith(item.DiskName))
+                            if (relativePath.StartsWith(mapping.DiskName))
                             {
-                                m_dirListCanRead = item.CanRead && m_CanSendFiles;
-                                m_dirListCanWrite = item.CanWrite && m_CanReceiveFiles;
+                                m_dirListCanRead = mapping.CanRead && m_CanSendFiles;
+                                m_dirListCanWrite = mapping.CanWrite && m_CanReceiveFiles;
                                 break;
                             }
                         }
@@ -438,10 +437,10 @@ namespace LorlaVik.MTTransporter
                         m_dirListCanWrite = m_CanReceiveFiles;
                     }
                     // Two extra slots hold "." and "..". Skipped mailboxes leave trailing nulls,
-                    // so m_dirCount (num), not the array length, bounds the walk.
+                    // so m_dirCount (dirCount), not the array length, bounds the walk.
                     m_dirList = new string[directories.Length + 2];
-                    m_dirList[num++] = ".";
-                    m_dirList[num++] = "..";
+                    m_dirList[dirCount++] = ".";
+                    m_dirList[dirCount++] = "..";
                     for (int i = 0; i < directories.Length; i++)
                     {
                         // At the root with mapping on, only folders that match a mapping and are
@@ -449,23 +448,23 @@ namespace LorlaVik.MTTransporter
                         // before the DiskName.
                         if (m_MapMailboxes && m_dirListIsRootLevel)
                         {
-                            bool flag = false;
-                            bool flag2 = false;
-                            foreach (MailboxMapping item2 in m_MailboxMap)
+                            bool hidden = false;
+                            bool mapped = false;
+                            foreach (MailboxMapping mapping in m_MailboxMap)
                             {
-                                if (directories[i].EndsWith(System.IO.Path.DirectorySeparatorChar + item2.DiskName))
+                                if (directories[i].EndsWith(System.IO.Path.DirectorySeparatorChar + mapping.DiskName))
                                 {
-                                    flag2 = true;
-                                    flag = item2.Hide;
+                                    mapped = true;
+                                    hidden = mapping.Hide;
                                     break;
                                 }
                             }
-                            if (flag || !flag2)
+                            if (hidden || !mapped)
                             {
                                 continue;
                             }
                         }
-                        m_dirList[num++] = directories[i];
+                        m_dirList[dirCount++] = directories[i];
                     }
                     // The root of a mapped session never lists plain files.
                     if (m_MapMailboxes && m_dirListIsRootLevel)
@@ -474,7 +473,7 @@ namespace LorlaVik.MTTransporter
                     }
                     else
                     {
-                        string[] files = Directory.GetFiles(text);
+                        string[] files = Directory.GetFiles(localPath);
                         // Sized for all files. Hidden ones leave trailing nulls, and m_fileCount
                         // bounds the walk.
                         m_fileList = new string[files.Length];
@@ -482,7 +481,7 @@ namespace LorlaVik.MTTransporter
                         {
                             if (IsVisibleFile(files[j]))
                             {
-                                m_fileList[num2++] = files[j];
+                                m_fileList[fileCount++] = files[j];
                                 continue;
                             }
                             log.Debug("Server_OnFindFirst (" + m_ID + ") not returning 'invisible' file " + files[j]);
@@ -490,23 +489,23 @@ namespace LorlaVik.MTTransporter
                     }
                     m_fileIndex = 0;
                     m_dirIndex = 0;
-                    m_dirCount = num;
-                    m_fileCount = num2;
+                    m_dirCount = dirCount;
+                    m_fileCount = fileCount;
                 }
                 else
                 {
                     // A path naming a single visible file lists just that file. A hidden or
                     // missing path is reported as not found.
-                    if (!File.Exists(text) || !IsVisibleFile(text))
+                    if (!File.Exists(localPath) || !IsVisibleFile(localPath))
                     {
-                        throw new DirectoryNotFoundException("Directory not found: " + text);
+                        throw new DirectoryNotFoundException("Directory not found: " + localPath);
                     }
                     m_dirList = new string[0];
                     m_dirIndex = 0;
                     m_dirCount = 0;
                     m_dirListIsRootLevel = false;
                     m_fileList = new string[1];
-                    m_fileList[0] = text;
+                    m_fileList[0] = localPath;
                     m_fileIndex = 0;
                     m_fileCount = 1;
                 }
@@ -546,19 +545,19 @@ namespace LorlaVik.MTTransporter
             Comment = "";
             try
             {
-                string text = CanonicalizePath(Path, toLocal: true);
+                string localPath = CanonicalizePath(Path, toLocal: true);
                 FileMode mode;
                 // Maps the client's open-mode bits to a FileMode. Bit 8 together with 0x10 creates
                 // or truncates. Bit 8 together with 0x20 refuses an existing file with code 11
                 // ("File already exists" in the error map). Bit 8 alone opens or creates without
                 // truncating, as 0x80 does. Anything else opens an existing file only.
-                if ((Modes & 8) == 8 && (Modes & 0x10) == 16)
+                if ((Modes & 8) == 8 && (Modes & 0x10) == 0x10)
                 {
                     mode = FileMode.Create;
                 }
-                else if ((Modes & 8) == 8 && (Modes & 0x20) == 32)
+                else if ((Modes & 8) == 8 && (Modes & 0x20) == 0x20)
                 {
-                    if (File.Exists(text))
+                    if (File.Exists(localPath))
                     {
                         log.Debug("Server_OnOpenFile (" + m_ID + ") cannot open file, already exists");
                         Comment = "SFTP Server failed to open file: Cannot open file";
@@ -572,7 +571,7 @@ namespace LorlaVik.MTTransporter
                 {
                     mode = FileMode.OpenOrCreate;
                 }
-                else if ((Modes & 0x80) == 128)
+                else if ((Modes & 0x80) == 0x80)
                 {
                     mode = FileMode.OpenOrCreate;
                 }
@@ -597,7 +596,7 @@ namespace LorlaVik.MTTransporter
                 }
                 if (access == FileAccess.ReadWrite || access == FileAccess.Write)
                 {
-                    if (!HasWritePermissions(text))
+                    if (!HasWritePermissions(localPath))
                     {
                         log.Debug("Server_OnOpenFile (" + m_ID + ") cannot open file, permission denied");
                         Comment = "SFTP Server failed to open file: Permission denied";
@@ -608,7 +607,7 @@ namespace LorlaVik.MTTransporter
                     // Without replace rights, writing is allowed only into a file that does not
                     // exist yet. FileMode.Open always counts as replacing, because it can only
                     // target an existing file.
-                    if (!m_CanReplaceFiles && (((mode == FileMode.Create || mode == FileMode.OpenOrCreate) && File.Exists(text)) || mode == FileMode.Open))
+                    if (!m_CanReplaceFiles && (((mode == FileMode.Create || mode == FileMode.OpenOrCreate) && File.Exists(localPath)) || mode == FileMode.Open))
                     {
                         log.Debug("Server_OnOpenFile (" + m_ID + ") cannot open file, permission denied");
                         Comment = "SFTP Server failed to open file: Permission denied - cannot replace files";
@@ -618,7 +617,7 @@ namespace LorlaVik.MTTransporter
                     }
                 }
                 // Read/write opens must pass both the write and the read checks.
-                if ((access == FileAccess.ReadWrite || access == FileAccess.Read) && !HasReadPermissions(text))
+                if ((access == FileAccess.ReadWrite || access == FileAccess.Read) && !HasReadPermissions(localPath))
                 {
                     log.Debug("Server_OnOpenFile (" + m_ID + ") cannot open file, permission denied");
                     Comment = "SFTP Server failed to open file: Permission denied";
@@ -626,35 +625,35 @@ namespace LorlaVik.MTTransporter
                     FireSFTPWarning(ErrorCode, Comment, Path);
                     throw new Exception(Comment);
                 }
-                SFTPFileInfo sFTPFileInfo = new SFTPFileInfo();
+                SFTPFileInfo openFile = new SFTPFileInfo();
                 // The stream is opened before the file is added to m_OpenFileHandles. If the
                 // constructor throws, nothing is tracked and Data stays unset.
-                sFTPFileInfo.File = new FileStream(text, mode, access);
-                sFTPFileInfo.Path = text;
-                sFTPFileInfo.OpenTime = DateTime.Now;
-                int num = text.LastIndexOf('\\');
-                if (num >= 0)
+                openFile.File = new FileStream(localPath, mode, access);
+                openFile.Path = localPath;
+                openFile.OpenTime = DateTime.Now;
+                int separator = localPath.LastIndexOf('\\');
+                if (separator >= 0)
                 {
-                    sFTPFileInfo.FileName = text.Substring(num + 1);
+                    openFile.FileName = localPath.Substring(separator + 1);
                 }
                 else
                 {
-                    sFTPFileInfo.FileName = text;
+                    openFile.FileName = localPath;
                 }
-                FileInfo fileInfo = new FileInfo(text);
+                FileInfo fileInfo = new FileInfo(localPath);
                 // Reads the size after opening, so a Create-mode open reports 0 and appending
                 // reports the existing length.
-                sFTPFileInfo.KnownFileSize = (ulong)fileInfo.Length;
+                openFile.KnownFileSize = (ulong)fileInfo.Length;
                 // Bit 4 starts at the end of the file. Later reads and writes still seek to the
                 // Offset the client supplies.
                 if ((Modes & 4) == 4)
                 {
-                    sFTPFileInfo.File.Position = sFTPFileInfo.File.Length;
+                    openFile.File.Position = openFile.File.Length;
                 }
-                m_OpenFileHandles.Add(sFTPFileInfo);
+                m_OpenFileHandles.Add(openFile);
                 // This object becomes the handle data that the library passes back on read, write,
                 // attribute and close callbacks.
-                Data = sFTPFileInfo;
+                Data = openFile;
             }
             catch (Exception ex)
             {
@@ -677,19 +676,19 @@ namespace LorlaVik.MTTransporter
         {
             ErrorCode = 0;
             Comment = "";
-            string text = "";
+            string path = "";
             try
             {
-                SFTPFileInfo sFTPFileInfo = (SFTPFileInfo)Data;
-                sFTPFileInfo.File.Position = Offset;
-                text = sFTPFileInfo.Path;
-                Read = sFTPFileInfo.File.Read(Buffer, BufferOffset, Count);
+                SFTPFileInfo openFile = (SFTPFileInfo)Data;
+                openFile.File.Position = Offset;
+                path = openFile.Path;
+                Read = openFile.File.Read(Buffer, BufferOffset, Count);
                 if (Read > 0)
                 {
                     // Only successful reads count toward BytesRead, which later decides whether
                     // the close reports a sent file.
-                    sFTPFileInfo.BytesRead += (ulong)Read;
-                    m_Progress_LastSendInfo = sFTPFileInfo;
+                    openFile.BytesRead += (ulong)Read;
+                    m_Progress_LastSendInfo = openFile;
                     return;
                 }
                 log.Debug("Server_OnReadFile (" + m_ID + "), EOF Error");
@@ -704,7 +703,7 @@ namespace LorlaVik.MTTransporter
                 {
                     ErrorCode = 4;
                     Comment = "SFTP Server had an error reading a file";
-                    FireSFTPWarning(ErrorCode, Comment, text);
+                    FireSFTPWarning(ErrorCode, Comment, path);
                 }
             }
         }
@@ -712,14 +711,14 @@ namespace LorlaVik.MTTransporter
         private void Server_OnRemove(object Sender, string Path, ref int ErrorCode, ref string Comment)
         {
             log.Debug("Server_OnRemove (" + m_ID + "), Path: " + Path);
-            bool flag = false;
+            bool removed = false;
             ErrorCode = 0;
             Comment = "";
-            string text = CanonicalizePath(Path, toLocal: true);
+            string localPath = CanonicalizePath(Path, toLocal: true);
             try
             {
                 // Deleting needs both write rights and replace rights.
-                if (!HasWritePermissions(text) || !m_CanReplaceFiles)
+                if (!HasWritePermissions(localPath) || !m_CanReplaceFiles)
                 {
                     log.Debug("Server_OnRemove (" + m_ID + "), no replace permissions");
                     Comment = "SFTP Server failed to remove file: Permission denied";
@@ -729,17 +728,17 @@ namespace LorlaVik.MTTransporter
                 }
                 // Directory.Delete without recursion throws on a non-empty directory, and that
                 // lands in the generic code 4 path.
-                if (Directory.Exists(text))
+                if (Directory.Exists(localPath))
                 {
-                    Directory.Delete(text);
-                    flag = true;
+                    Directory.Delete(localPath);
+                    removed = true;
                 }
-                if (!flag && File.Exists(text))
+                if (!removed && File.Exists(localPath))
                 {
-                    File.Delete(text);
-                    flag = true;
+                    File.Delete(localPath);
+                    removed = true;
                 }
-                if (!flag)
+                if (!removed)
                 {
                     ErrorCode = 2;
                     Comment = "SFTP Server failed to remove file: File does not exist";
@@ -766,16 +765,16 @@ namespace LorlaVik.MTTransporter
         private void Server_OnRenameFile(object Sender, string OldPath, string NewPath, int Flags, ref int ErrorCode, ref string Comment)
         {
             log.Debug("Server_OnRenameFile (" + m_ID + ") from OldPath: " + OldPath + ", to NewPath: " + NewPath);
-            bool flag = false;
+            bool renamed = false;
             ErrorCode = 0;
             Comment = "";
             try
             {
-                string text = CanonicalizePath(OldPath, toLocal: true);
-                string text2 = CanonicalizePath(NewPath, toLocal: true);
+                string oldLocalPath = CanonicalizePath(OldPath, toLocal: true);
+                string newLocalPath = CanonicalizePath(NewPath, toLocal: true);
                 // Both the source and the destination must be writable, so a rename cannot move a
                 // file into or out of a mailbox without write rights there.
-                if (!HasWritePermissions(text) || !HasWritePermissions(text2))
+                if (!HasWritePermissions(oldLocalPath) || !HasWritePermissions(newLocalPath))
                 {
                     log.Debug("Server_OnRenameFile (" + m_ID + "), no replace permissions");
                     Comment = "SFTP Server failed to rename file: Permission denied";
@@ -785,23 +784,23 @@ namespace LorlaVik.MTTransporter
                 }
                 // Files are checked before directories, so a path that exists as a file is never
                 // moved as a directory.
-                if (File.Exists(text))
+                if (File.Exists(oldLocalPath))
                 {
-                    File.Move(text, text2);
+                    File.Move(oldLocalPath, newLocalPath);
                     // Renaming a parked ".filepart" upload fires FileReceived instead of
                     // FileDirectoryRenamed. The reported path has the suffix removed, which only
                     // equals the new name when the client renames to the same name minus
                     // ".filepart". A ".filepart" file that was never parked fires no event.
-                    if (IsResumeableFile(text))
+                    if (IsResumeableFile(oldLocalPath))
                     {
-                        if (m_PendingResumeables.TryGetValue(text, out SFTPFileInfo value))
+                        if (m_PendingResumeables.TryGetValue(oldLocalPath, out SFTPFileInfo pending))
                         {
                             log.Debug("Server_OnRenameFile (" + m_ID + ") Detected rename of resumeable file, firing received notification");
-                            m_PendingResumeables.Remove(text);
-                            value.Path = StripResumeableSuffix(value.Path);
+                            m_PendingResumeables.Remove(oldLocalPath);
+                            pending.Path = StripResumeableSuffix(pending.Path);
                             if (m_OnFileReceived != null)
                             {
-                                m_OnFileReceived(this, value);
+                                m_OnFileReceived(this, pending);
                             }
                         }
                     }
@@ -809,18 +808,18 @@ namespace LorlaVik.MTTransporter
                     {
                         m_OnFileDirectoryRenamed(this, OldPath, NewPath);
                     }
-                    flag = true;
+                    renamed = true;
                 }
-                if (!flag && Directory.Exists(text))
+                if (!renamed && Directory.Exists(oldLocalPath))
                 {
-                    Directory.Move(text, text2);
-                    flag = true;
+                    Directory.Move(oldLocalPath, newLocalPath);
+                    renamed = true;
                     if (m_OnFileDirectoryRenamed != null)
                     {
                         m_OnFileDirectoryRenamed(this, OldPath, NewPath);
                     }
                 }
-                if (!flag)
+                if (!renamed)
                 {
                     ErrorCode = 2;
                     Comment = "SFTP Server failed to rename file: File does not exist";
@@ -856,12 +855,12 @@ namespace LorlaVik.MTTransporter
             log.Warn("SFTP client warning  (" + m_ID + "): " + ErrorCode + ", comment: " + Comment + ", path: " + Path);
             if (m_OnSFTPError != null)
             {
-                string str = Comment;
+                string message = Comment;
                 if (Path.Length > 0)
                 {
-                    str = Comment + " (" + Path + ")";
+                    message = Comment + " (" + Path + ")";
                 }
-                m_OnSFTPError(this, ErrorCode, str, WarningOnly: true);
+                m_OnSFTPError(this, ErrorCode, message, WarningOnly: true);
             }
         }
 
@@ -915,11 +914,11 @@ namespace LorlaVik.MTTransporter
                 s_SFTPErrorMap.Add(12, "SFTP: Write protected");
                 s_SFTPErrorMap.Add(-1, "SFTP: Wrong mode");
             }
-            if (!s_SFTPErrorMap.TryGetValue(ErrorCode, out string value))
+            if (!s_SFTPErrorMap.TryGetValue(ErrorCode, out string message))
             {
-                value = "Unknown Error";
+                message = "Unknown Error";
             }
-            return value;
+            return message;
         }
 
         /// <summary>
@@ -963,10 +962,10 @@ namespace LorlaVik.MTTransporter
         {
             if (IsResumeableFile(fileName))
             {
-                int num = fileName.LastIndexOf(".filepart");
-                if (num >= 0)
+                int index = fileName.LastIndexOf(".filepart");
+                if (index >= 0)
                 {
-                    fileName = fileName.Remove(num);
+                    fileName = fileName.Remove(index);
                 }
             }
             return fileName;
@@ -990,12 +989,12 @@ namespace LorlaVik.MTTransporter
                 result = false;
                 // Assumes Path starts with m_RootPath, which holds for every path built by
                 // CanonicalizePath with toLocal. A shorter string makes Remove throw.
-                string value = Path.Remove(0, m_RootPath.Length);
-                foreach (MailboxMapping item in m_MailboxMap)
+                string relativePath = Path.Remove(0, m_RootPath.Length);
+                foreach (MailboxMapping mapping in m_MailboxMap)
                 {
-                    if (value.StartsWith(item.DiskName))
+                    if (relativePath.StartsWith(mapping.DiskName))
                     {
-                        result = item.CanRead;
+                        result = mapping.CanRead;
                         break;
                     }
                 }
@@ -1021,12 +1020,12 @@ namespace LorlaVik.MTTransporter
             else if (m_MapMailboxes)
             {
                 result = false;
-                string value = Path.Remove(0, m_RootPath.Length);
-                foreach (MailboxMapping item in m_MailboxMap)
+                string relativePath = Path.Remove(0, m_RootPath.Length);
+                foreach (MailboxMapping mapping in m_MailboxMap)
                 {
-                    if (value.StartsWith(item.DiskName))
+                    if (relativePath.StartsWith(mapping.DiskName))
                     {
-                        result = item.CanWrite;
+                        result = mapping.CanWrite;
                         break;
                     }
                 }
@@ -1070,9 +1069,9 @@ namespace LorlaVik.MTTransporter
                 Attributes.ATime = fileInfo.LastAccessTime;
                 Attributes.CTime = fileInfo.CreationTime;
             }
-            Attributes.UserRead = (Attributes.GroupRead = (Attributes.OtherRead = true));
-            Attributes.UserWrite = (Attributes.GroupWrite = (Attributes.OtherWrite = HasWritePermissions(Path)));
-            Attributes.UserExecute = (Attributes.GroupExecute = (Attributes.OtherExecute = Attributes.Directory));
+            Attributes.UserRead = Attributes.GroupRead = Attributes.OtherRead = true;
+            Attributes.UserWrite = Attributes.GroupWrite = Attributes.OtherWrite = HasWritePermissions(Path);
+            Attributes.UserExecute = Attributes.GroupExecute = Attributes.OtherExecute = Attributes.Directory;
             Attributes.IncludedAttributes = 481;
         }
 
@@ -1083,10 +1082,10 @@ namespace LorlaVik.MTTransporter
             Comment = "";
             try
             {
-                string text = CanonicalizePath(Path, toLocal: true);
-                if (File.Exists(text) || Directory.Exists(text))
+                string localPath = CanonicalizePath(Path, toLocal: true);
+                if (File.Exists(localPath) || Directory.Exists(localPath))
                 {
-                    GetAttributes(text, Attributes);
+                    GetAttributes(localPath, Attributes);
                     return;
                 }
                 log.Warn("Server_OnRequestAttributes (" + m_ID + ") No such file");
@@ -1114,16 +1113,16 @@ namespace LorlaVik.MTTransporter
         {
             ErrorCode = 0;
             Comment = "";
-            string text = "";
+            string path = "";
             try
             {
-                SFTPFileInfo sFTPFileInfo = (SFTPFileInfo)Data;
-                sFTPFileInfo.File.Position = Offset;
-                text = sFTPFileInfo.Path;
-                sFTPFileInfo.File.Write(Buffer, BufferOffset, Count);
-                sFTPFileInfo.BytesWritten += (ulong)Count;
-                sFTPFileInfo.KnownFileSize += (ulong)Count;
-                m_Progress_LastReceiveInfo = sFTPFileInfo;
+                SFTPFileInfo openFile = (SFTPFileInfo)Data;
+                openFile.File.Position = Offset;
+                path = openFile.Path;
+                openFile.File.Write(Buffer, BufferOffset, Count);
+                openFile.BytesWritten += (ulong)Count;
+                openFile.KnownFileSize += (ulong)Count;
+                m_Progress_LastReceiveInfo = openFile;
             }
             catch (Exception ex)
             {
@@ -1132,7 +1131,7 @@ namespace LorlaVik.MTTransporter
                 {
                     ErrorCode = 4;
                     Comment = ex.Message;
-                    FireSFTPWarning(ErrorCode, Comment, text);
+                    FireSFTPWarning(ErrorCode, Comment, path);
                 }
             }
         }
@@ -1146,16 +1145,16 @@ namespace LorlaVik.MTTransporter
             log.Debug("Server_OnRequestAttributes2 (" + m_ID + ")");
             ErrorCode = 0;
             Comment = "";
-            string text = "";
+            string path = "";
             if (!(Data is SFTPFileInfo))
             {
                 return;
             }
             try
             {
-                SFTPFileInfo sFTPFileInfo = (SFTPFileInfo)Data;
-                text = sFTPFileInfo.Path;
-                GetAttributes(sFTPFileInfo.Path, Attributes);
+                SFTPFileInfo openFile = (SFTPFileInfo)Data;
+                path = openFile.Path;
+                GetAttributes(openFile.Path, Attributes);
             }
             catch (Exception ex)
             {
@@ -1164,7 +1163,7 @@ namespace LorlaVik.MTTransporter
                 {
                     ErrorCode = 4;
                     Comment = ex.Message;
-                    FireSFTPWarning(ErrorCode, Comment, text);
+                    FireSFTPWarning(ErrorCode, Comment, path);
                 }
             }
         }
@@ -1180,52 +1179,48 @@ namespace LorlaVik.MTTransporter
         private string CanonicalizePath(string relpath, bool toLocal)
         {
             log.Debug("CanonicalizePath (" + m_ID + "): " + relpath);
-            string text = relpath.Replace('\\', '/');
-            string[] array = text.Split(new char[1]
+            string[] segments = relpath.Replace('\\', '/').Split('/');
+            ArrayList parts = new ArrayList();
+            for (int i = 0; i < segments.Length; i++)
             {
-                '/'
-            });
-            ArrayList arrayList = new ArrayList();
-            for (int i = 0; i < array.Length; i++)
-            {
-                string text2 = array[i];
-                if (text2 == "..")
+                string segment = segments[i];
+                if (segment == "..")
                 {
-                    if (arrayList.Count > 0)
+                    if (parts.Count > 0)
                     {
-                        arrayList.RemoveAt(arrayList.Count - 1);
+                        parts.RemoveAt(parts.Count - 1);
                     }
                     continue;
                 }
-                if (text2 == ".")
+                if (segment == ".")
                 {
                     continue;
                 }
-                if (text2 == "")
+                if (segment == "")
                 {
                     continue;
                 }
-                arrayList.Add(text2);
+                parts.Add(segment);
             }
-            string text3;
-            string text4;
+            string result;
+            string separator;
             if (toLocal)
             {
                 // The root path is prefixed with no separator added, so the joined path only forms
                 // correctly if m_RootPath already ends with one. The permission checks strip
                 // m_RootPath.Length characters and rely on that same layout.
-                text3 = m_RootPath;
-                text4 = "\\";
+                result = m_RootPath;
+                separator = "\\";
                 // Mailbox mapping only rewrites a first segment that exactly matches a ClientName.
                 // Anything else stays as typed and must then match a DiskName prefix in the
                 // permission checks.
-                if (m_MapMailboxes && arrayList.Count != 0)
+                if (m_MapMailboxes && parts.Count != 0)
                 {
-                    foreach (MailboxMapping item in m_MailboxMap)
+                    foreach (MailboxMapping mapping in m_MailboxMap)
                     {
-                        if (((string)arrayList[0]).CompareTo(item.ClientName) == 0)
+                        if (((string)parts[0]).CompareTo(mapping.ClientName) == 0)
                         {
-                            arrayList[0] = item.DiskName;
+                            parts[0] = mapping.DiskName;
                             break;
                         }
                     }
@@ -1233,15 +1228,15 @@ namespace LorlaVik.MTTransporter
             }
             else
             {
-                text3 = "/";
-                text4 = "/";
-                if (m_MapMailboxes && arrayList.Count != 0)
+                result = "/";
+                separator = "/";
+                if (m_MapMailboxes && parts.Count != 0)
                 {
-                    foreach (MailboxMapping item2 in m_MailboxMap)
+                    foreach (MailboxMapping mapping in m_MailboxMap)
                     {
-                        if (((string)arrayList[0]).CompareTo(item2.DiskName) == 0)
+                        if (((string)parts[0]).CompareTo(mapping.DiskName) == 0)
                         {
-                            arrayList[0] = item2.ClientName;
+                            parts[0] = mapping.ClientName;
                             break;
                         }
                     }
@@ -1249,15 +1244,15 @@ namespace LorlaVik.MTTransporter
             }
             // Segments are joined with no trailing separator. An empty list yields the root path
             // itself (for example "/" for the client side).
-            for (int j = 0; j < arrayList.Count; j++)
+            for (int j = 0; j < parts.Count; j++)
             {
-                text3 += (string)arrayList[j];
-                if (j != arrayList.Count - 1)
+                result += (string)parts[j];
+                if (j != parts.Count - 1)
                 {
-                    text3 += text4;
+                    result += separator;
                 }
             }
-            return text3;
+            return result;
         }
 
         /// <summary>
@@ -1280,12 +1275,12 @@ namespace LorlaVik.MTTransporter
             text += (info.Attributes.OtherWrite ? "w" : "-");
             text += (info.Attributes.OtherExecute ? "x" : "-");
             text += "    1 user     group    ";
-            string text2 = info.Attributes.Size.ToString();
-            while (text2.Length < 8)
+            string size = info.Attributes.Size.ToString();
+            while (size.Length < 8)
             {
-                text2 = " " + text2;
+                size = " " + size;
             }
-            text += text2;
+            text += size;
             text = text + " " + info.Attributes.MTime.ToString("MMM dd HH:mm") + " " + info.Name;
             return text;
         }
@@ -1304,21 +1299,21 @@ namespace LorlaVik.MTTransporter
                 // Path.GetFileName keeps "." and ".." unchanged, since neither contains a
                 // separator.
                 info.Name = Path.GetFileName(m_dirList[m_dirIndex]);
-                attributes.UserRead = (attributes.GroupRead = (attributes.OtherRead = m_dirListCanRead));
-                attributes.UserWrite = (attributes.GroupWrite = (attributes.OtherWrite = m_dirListCanWrite));
-                attributes.Directory = (attributes.UserExecute = (attributes.GroupExecute = (attributes.OtherExecute = true)));
+                attributes.UserRead = attributes.GroupRead = attributes.OtherRead = m_dirListCanRead;
+                attributes.UserWrite = attributes.GroupWrite = attributes.OtherWrite = m_dirListCanWrite;
+                attributes.Directory = attributes.UserExecute = attributes.GroupExecute = attributes.OtherExecute = true;
                 // Root-level mailbox folders are renamed to their client name and show that
                 // mailbox's own rights instead of the session-wide ones.
                 if (m_MapMailboxes && m_dirListIsRootLevel)
                 {
-                    foreach (MailboxMapping item in m_MailboxMap)
+                    foreach (MailboxMapping mapping in m_MailboxMap)
                     {
-                        if (info.Name.CompareTo(item.DiskName) == 0)
+                        if (info.Name.CompareTo(mapping.DiskName) == 0)
                         {
-                            log.Debug("FillNextFileInfo (" + m_ID + "): Mapping mailbox " + item.DiskName + " to " + item.ClientName);
-                            info.Name = item.ClientName;
-                            attributes.UserRead = (attributes.GroupRead = (attributes.OtherRead = item.CanRead));
-                            attributes.UserWrite = (attributes.GroupWrite = (attributes.OtherWrite = item.CanWrite));
+                            log.Debug("FillNextFileInfo (" + m_ID + "): Mapping mailbox " + mapping.DiskName + " to " + mapping.ClientName);
+                            info.Name = mapping.ClientName;
+                            attributes.UserRead = attributes.GroupRead = attributes.OtherRead = mapping.CanRead;
+                            attributes.UserWrite = attributes.GroupWrite = attributes.OtherWrite = mapping.CanWrite;
                             break;
                         }
                     }
@@ -1338,9 +1333,9 @@ namespace LorlaVik.MTTransporter
                     return;
                 }
                 info.Name = Path.GetFileName(m_fileList[m_fileIndex]);
-                attributes.UserRead = (attributes.GroupRead = (attributes.OtherRead = m_dirListCanRead));
-                attributes.UserWrite = (attributes.GroupWrite = (attributes.OtherWrite = m_dirListCanWrite));
-                attributes.Directory = (attributes.UserExecute = (attributes.GroupExecute = (attributes.OtherExecute = false)));
+                attributes.UserRead = attributes.GroupRead = attributes.OtherRead = m_dirListCanRead;
+                attributes.UserWrite = attributes.GroupWrite = attributes.OtherWrite = m_dirListCanWrite;
+                attributes.Directory = attributes.UserExecute = attributes.GroupExecute = attributes.OtherExecute = false;
                 attributes.CTime = File.GetCreationTime(m_fileList[m_fileIndex]);
                 attributes.ATime = File.GetLastAccessTime(m_fileList[m_fileIndex]);
                 attributes.MTime = File.GetLastWriteTime(m_fileList[m_fileIndex]);
