@@ -43,8 +43,7 @@ namespace LorlaVik.MTTransporter
             // CodeBase is a file URI; it becomes a local path such as C:\Program Files\App\x.exe
             // before the directory is taken, so no "file:" scheme is left in the result.
             string strPath = new Uri(Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath;
-            string sPath = System.IO.Path.GetDirectoryName(strPath);
-            return sPath;
+            return System.IO.Path.GetDirectoryName(strPath);
         }
         public static void StartListen(string inID, string inWelcomeBanner, string inInterface, int inPort, string inHostPrivateKey, string inHostPrivateKeyPassphrase)
         {

@@ -231,8 +231,6 @@ namespace LorlaVik.MTTransporter
                     outResult = newRequest.Result;
                     // A null Result throws here and is turned into a false return by the catch.
                     bRet = (outResult.Length > 0);
-
-                    newRequest = null;
                 }
                 catch (Exception ex)
                 {

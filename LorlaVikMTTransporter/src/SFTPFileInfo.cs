@@ -70,7 +70,7 @@ namespace LorlaVik.MTTransporter
         public decimal TransferTime()
         {
              TimeSpan ts = m_CloseTime.Subtract(m_OpenTime);
-            return ((decimal)ts.TotalMilliseconds / (decimal)1000);
+            return (decimal)ts.TotalMilliseconds / 1000;
         }
         /// <summary>
         /// Seconds since OpenTime, measured against the local clock, for progress on a transfer
@@ -79,7 +79,7 @@ namespace LorlaVik.MTTransporter
         public decimal ElapsedTime()
         {
             TimeSpan tsCurrent = DateTime.Now.Subtract(m_OpenTime);
-            return ((decimal)tsCurrent.TotalMilliseconds / (decimal)1000);
+            return (decimal)tsCurrent.TotalMilliseconds / 1000;
         }
     }
 }

@@ -182,7 +182,6 @@ namespace LorlaVik.MTTransporter
         {
             try
             {
-                ServerListener listener;
                 string id = null;
                 while (true)
                 {
