@@ -5,7 +5,7 @@ using System.IO;
 namespace LorlaVik.MTTransporter
 {
     /// <summary>
-    /// This class holds all settinsg read from the ini file.  If there is no file or a failure in parsing, it uses the defaults.
+    /// This class holds all settings read from the ini file.  If there is no file or a failure in parsing, it uses the defaults.
     /// </summary>
     public class Settings
     {

@@ -36,14 +36,14 @@ namespace LorlaVik.MTTransporter
         public static bool Reconnect()
         {
             bool result = false;
-            /// Create and Customize Client*/
+            // Create and customize the client
             m_Client = new MTTransporterClient(m_InstanceContext, m_Binding, m_Address);
             // Credentials must be set before Open, because WCF makes them read-only once the
             // client opens.
             m_Client.ClientCredentials.Windows.ClientCredential =
                  m_Credential;
 
-            /// Open Client */
+            // Open the client
             m_Client.Open();
 
             // The Faulted handler is attached only to an opened channel, so a client that did not
